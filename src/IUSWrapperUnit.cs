@@ -495,6 +495,10 @@ namespace IUSWrapper
                     TraceMessage.Error("IUS Error : " + uResp.responseMessage);
                     throw new IUSWrapperException(HttpStatusCode.Unused, uResp.responseMessage);
                 }
+
+                // Re-reads the user so the caller sees the stored state after the PUT, because
+                // the PUT itself returns no body.
+                newUser = GetUserInfo();
             }
             catch (WebException e)
             {
@@ -502,21 +506,26 @@ namespace IUSWrapper
                 var webresponse = (HttpWebResponse)e.Response;
                 if (webresponse != null)
                 {
-                    // The error body is parsed as an updateResponse. An empty body with an error
-                    // status falls through and null is returned.
+                    // The service's own message is preferred. The HTTP status description is used
+                    // only when the body is empty.
                     string httpError = new System.IO.StreamReader(webresponse.GetResponseStream()).ReadToEnd();
                     if (!String.IsNullOrEmpty(httpError))
                     {
-                        // The error is raised with HttpStatusCode.Unused even though an HTTP
-                        // status is available here.
                         updateResponse uResp = m_jSeralizer.Deserialize<updateResponse>(httpError);
                         if (enable_tracing)
                         {
                             TraceMessage.Error("IUS Error : " + uResp.responseMessage);
                         }
 
-                        throw new IUSWrapperException(HttpStatusCode.Unused, uResp.responseMessage);
+                        throw new IUSWrapperException(webresponse.StatusCode, uResp.responseMessage);
                     }
+
+                    if (enable_tracing)
+                    {
+                        TraceMessage.Error("IUS Error : " + webresponse.StatusDescription);
+                    }
+
+                    throw new IUSWrapperException(webresponse.StatusCode, webresponse.StatusDescription);
                 }
             }
 
