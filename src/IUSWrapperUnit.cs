@@ -396,6 +396,23 @@ namespace IUSWrapper
             SetOAuthToken(oauthTokens);
         }
 
+        /// <summary>
+        /// The caller's OAuth2 headers or, with token credentials, an OAuth Authorization header
+        /// signed for this URL and method.
+        /// </summary>
+        private WebHeaderCollection GetRequestHeaders(string url, string httpMethod)
+        {
+            if (m_authTokens == null)
+            {
+                return m_oAuth2Headers;
+            }
+
+            WebHeaderCollection headers = new WebHeaderCollection();
+            headers.Add("Authorization", IUSUtil.GetOAuthHeader(new Uri(url), httpMethod,
+                m_authTokens.ConsumerKey, m_authTokens.ConsumerSecret, m_authTokens.AccessToken, m_authTokens.AccessSecret));
+            return headers;
+        }
+
         public User GetUserInfo()
         {
             User user = null;
@@ -409,7 +426,7 @@ namespace IUSWrapper
                     TraceMessage.Info("IUS : Getting user info");
                 }
 
-                string httpResponse = IUSUtil.ExecuteGETAPI(userAPIURL, m_oAuth2Headers);
+                string httpResponse = IUSUtil.ExecuteGETAPI(userAPIURL, GetRequestHeaders(userAPIURL, "GET"));
 
                 if (enable_tracing)
                 {
@@ -423,15 +440,17 @@ namespace IUSWrapper
             {
                 e.ToString();
                 // e.Response is null for transport failures, and then nothing is rethrown.
-                var response = (HttpWebResponse)e.Response;
-                if (response != null)
+                using (var response = (HttpWebResponse)e.Response)
                 {
-                    if (enable_tracing)
+                    if (response != null)
                     {
-                        TraceMessage.Error("IUS Error : " + response.StatusDescription);
-                    }
+                        if (enable_tracing)
+                        {
+                            TraceMessage.Error("IUS Error : " + response.StatusDescription);
+                        }
 
-                    throw new IUSWrapperException(response.StatusCode, response.StatusDescription);
+                        throw new IUSWrapperException(response.StatusCode, response.StatusDescription);
+                    }
                 }
             }
 
@@ -457,9 +476,6 @@ namespace IUSWrapper
                 string urlUpdateUser = m_strIUSServer + USER_API + "me";
                 string data_to_post = string.Empty;
 
-                // Clean up email 
-                data_to_post = CleanUpEmail(data_to_post);
-
                 // Without the current password, only displayName, fullName and address are sent.
                 // With it, the whole User goes out, for example
                 // {"user":{...},"currentPassword":"..."}. The password goes through the serializer
@@ -476,11 +492,14 @@ namespace IUSWrapper
                     data_to_post = "{\"user\":" + data_to_post + ",\"currentPassword\":" + m_jSeralizer.Serialize(currentPassword) + "}";
                 }
 
+                // Clean up email 
+                data_to_post = CleanUpEmail(data_to_post);
+
                 if (enable_tracing)
                 {
                     TraceMessage.Info("IUS : Updating user info");
                 }
-                string httpResponse = IUSUtil.ExecuteWriteAPI(urlUpdateUser, "PUT", data_to_post, m_oAuth2Headers);
+                string httpResponse = IUSUtil.ExecuteWriteAPI(urlUpdateUser, "PUT", data_to_post, GetRequestHeaders(urlUpdateUser, "PUT"));
 
                 if (enable_tracing)
                 {
@@ -503,29 +522,31 @@ namespace IUSWrapper
             catch (WebException e)
             {
                 e.ToString();
-                var webresponse = (HttpWebResponse)e.Response;
-                if (webresponse != null)
+                using (var webresponse = (HttpWebResponse)e.Response)
                 {
-                    // The service's own message is preferred. The HTTP status description is used
-                    // only when the body is empty.
-                    string httpError = new System.IO.StreamReader(webresponse.GetResponseStream()).ReadToEnd();
-                    if (!String.IsNullOrEmpty(httpError))
+                    if (webresponse != null)
                     {
-                        updateResponse uResp = m_jSeralizer.Deserialize<updateResponse>(httpError);
-                        if (enable_tracing)
+                        // The service's own message is preferred. The HTTP status description is used
+                        // only when the body is empty.
+                        string httpError = new System.IO.StreamReader(webresponse.GetResponseStream()).ReadToEnd();
+                        if (!String.IsNullOrEmpty(httpError))
                         {
-                            TraceMessage.Error("IUS Error : " + uResp.responseMessage);
+                            updateResponse uResp = m_jSeralizer.Deserialize<updateResponse>(httpError);
+                            if (enable_tracing)
+                            {
+                                TraceMessage.Error("IUS Error : " + uResp.responseMessage);
+                            }
+
+                            throw new IUSWrapperException(webresponse.StatusCode, uResp.responseMessage);
                         }
 
-                        throw new IUSWrapperException(webresponse.StatusCode, uResp.responseMessage);
-                    }
+                        if (enable_tracing)
+                        {
+                            TraceMessage.Error("IUS Error : " + webresponse.StatusDescription);
+                        }
 
-                    if (enable_tracing)
-                    {
-                        TraceMessage.Error("IUS Error : " + webresponse.StatusDescription);
+                        throw new IUSWrapperException(webresponse.StatusCode, webresponse.StatusDescription);
                     }
-
-                    throw new IUSWrapperException(webresponse.StatusCode, webresponse.StatusDescription);
                 }
             }
 
@@ -655,7 +676,7 @@ namespace IUSWrapper
                     TraceMessage.Info("IUS : Getting Realms List");
                 }
                 // Only the realm list request carries the offering id header.
-                string httpResponse = IUSUtil.ExecuteGETAPI(URL, m_oAuth2Headers, true);
+                string httpResponse = IUSUtil.ExecuteGETAPI(URL, GetRequestHeaders(URL, "GET"), true);
 
                 if (enable_tracing)
                 {
@@ -668,15 +689,17 @@ namespace IUSWrapper
             catch (WebException e)
             {
                 e.ToString();
-                var response = (HttpWebResponse)e.Response;
-                if (response != null)
+                using (var response = (HttpWebResponse)e.Response)
                 {
-                    if (enable_tracing)
+                    if (response != null)
                     {
-                        TraceMessage.Error("IUS Error : " + response.StatusDescription);
-                    }
+                        if (enable_tracing)
+                        {
+                            TraceMessage.Error("IUS Error : " + response.StatusDescription);
+                        }
 
-                    throw new IUSWrapperException(response.StatusCode, response.StatusDescription);
+                        throw new IUSWrapperException(response.StatusCode, response.StatusDescription);
+                    }
                 }
             }
 
@@ -707,7 +730,7 @@ namespace IUSWrapper
                     TraceMessage.Info("IUS : Getting information on Realm");
                 }
 
-                string httpResponse = IUSUtil.ExecuteGETAPI(URL, m_oAuth2Headers);
+                string httpResponse = IUSUtil.ExecuteGETAPI(URL, GetRequestHeaders(URL, "GET"));
 
                 if (enable_tracing)
                 {
@@ -720,14 +743,16 @@ namespace IUSWrapper
             catch (WebException e)
             {
                 e.ToString();
-                var response = (HttpWebResponse)e.Response;
-                if (response != null)
+                using (var response = (HttpWebResponse)e.Response)
                 {
-                    if (enable_tracing)
+                    if (response != null)
                     {
-                        TraceMessage.Error("IUS Error : " + response.StatusDescription);
+                        if (enable_tracing)
+                        {
+                            TraceMessage.Error("IUS Error : " + response.StatusDescription);
+                        }
+                        throw new IUSWrapperException(response.StatusCode, response.StatusDescription);
                     }
-                    throw new IUSWrapperException(response.StatusCode, response.StatusDescription);
                 }
             }
 
@@ -757,7 +782,7 @@ namespace IUSWrapper
                 {
                     TraceMessage.Info("IUS : Getting information on Personas");
                 }
-                string httpResponse = IUSUtil.ExecuteGETAPI(URL, m_oAuth2Headers);
+                string httpResponse = IUSUtil.ExecuteGETAPI(URL, GetRequestHeaders(URL, "GET"));
                 if (enable_tracing)
                 {
                     TraceMessage.Info("IUS : Persona information acquired");
@@ -768,15 +793,17 @@ namespace IUSWrapper
             catch (WebException e)
             {
                 e.ToString();
-                var response = (HttpWebResponse)e.Response;
-                if (response != null)
+                using (var response = (HttpWebResponse)e.Response)
                 {
-                    if (enable_tracing)
+                    if (response != null)
                     {
-                        TraceMessage.Error("IUS Error : " + response.StatusDescription);
-                    }
+                        if (enable_tracing)
+                        {
+                            TraceMessage.Error("IUS Error : " + response.StatusDescription);
+                        }
 
-                    throw new IUSWrapperException(response.StatusCode, response.StatusDescription);
+                        throw new IUSWrapperException(response.StatusCode, response.StatusDescription);
+                    }
                 }
             }
             if (enable_tracing)
@@ -806,7 +833,7 @@ namespace IUSWrapper
                     TraceMessage.Info("IUS : Getting information on GRANTS");
                 }
 
-                string httpResponse = IUSUtil.ExecuteGETAPI(URL, m_oAuth2Headers);
+                string httpResponse = IUSUtil.ExecuteGETAPI(URL, GetRequestHeaders(URL, "GET"));
                 if (enable_tracing)
                 {
                     TraceMessage.Info("IUS : GRANTS information acquired");
@@ -818,12 +845,14 @@ namespace IUSWrapper
             catch (WebException e)
             {
                 e.ToString();
-                var response = (HttpWebResponse)e.Response;
-                if (response != null)
+                using (var response = (HttpWebResponse)e.Response)
                 {
-                    // This error trace is written whether or not tracing is enabled.
-                    TraceMessage.Error("IUS Error : " + response.StatusDescription);
-                    throw new IUSWrapperException(response.StatusCode, response.StatusDescription);
+                    if (response != null)
+                    {
+                        // This error trace is written whether or not tracing is enabled.
+                        TraceMessage.Error("IUS Error : " + response.StatusDescription);
+                        throw new IUSWrapperException(response.StatusCode, response.StatusDescription);
+                    }
                 }
             }
             if (enable_tracing)
@@ -856,7 +885,7 @@ namespace IUSWrapper
                     TraceMessage.Info("IUS : Executing Create Realm ");
                 }
 
-                string httpResponse = IUSUtil.ExecuteWriteAPI(URL, "POST", data_to_post, m_oAuth2Headers);
+                string httpResponse = IUSUtil.ExecuteWriteAPI(URL, "POST", data_to_post, GetRequestHeaders(URL, "POST"));
 
                 newRealmData = m_jSeralizer.Deserialize<Realm>(httpResponse);
 
@@ -872,34 +901,37 @@ namespace IUSWrapper
             catch (WebException e)
             {
                 e.ToString();
-                var response = (HttpWebResponse)e.Response;
-                if (response != null)
+                using (var response = (HttpWebResponse)e.Response)
                 {
-                    // The service's own message is preferred. The HTTP status description is used
-                    // only when the body is empty.
-                    string httpError = new System.IO.StreamReader(response.GetResponseStream()).ReadToEnd();
-                    if (!String.IsNullOrEmpty(httpError))
+                    if (response != null)
                     {
-                        updateResponse uResp = m_jSeralizer.Deserialize<updateResponse>(httpError);
-                        if (enable_tracing)
+                        // The service's own message is preferred. The HTTP status description is used
+                        // only when the body is empty.
+                        string httpError = new System.IO.StreamReader(response.GetResponseStream()).ReadToEnd();
+                        if (!String.IsNullOrEmpty(httpError))
                         {
-                            TraceMessage.Error("IUS Error : " + uResp.responseMessage);
+                            updateResponse uResp = m_jSeralizer.Deserialize<updateResponse>(httpError);
+                            if (enable_tracing)
+                            {
+                                TraceMessage.Error("IUS Error : " + uResp.responseMessage);
+                            }
+
+                            throw new IUSWrapperException(response.StatusCode, uResp.responseMessage);
                         }
 
-                        throw new IUSWrapperException(response.StatusCode, uResp.responseMessage);
-                    }
+                        if (enable_tracing)
+                        {
+                            TraceMessage.Error("IUS Error : " + response.StatusDescription);
+                        }
 
-                    if (enable_tracing)
-                    {
-                        TraceMessage.Error("IUS Error : " + response.StatusDescription);
+                        throw new IUSWrapperException(response.StatusCode, response.StatusDescription);
                     }
-
-                    throw new IUSWrapperException(response.StatusCode, response.StatusDescription);
                 }
             }
             catch (Exception e)
             {
                 string err = e.Message;
+                throw;
             }
 
             if (enable_tracing)
@@ -940,7 +972,7 @@ namespace IUSWrapper
                     TraceMessage.Info("IUS : Executing UpdateRealm");
                 }
 
-                string httpResponse = IUSUtil.ExecuteWriteAPI(URL, "PUT", data_to_post, m_oAuth2Headers);
+                string httpResponse = IUSUtil.ExecuteWriteAPI(URL, "PUT", data_to_post, GetRequestHeaders(URL, "PUT"));
 
                 // An empty body means success. A non-empty body is read as an error payload and
                 // raised with HttpStatusCode.Unused.
@@ -968,27 +1000,29 @@ namespace IUSWrapper
             catch (WebException e)
             {
                 e.ToString();
-                var response = (HttpWebResponse)e.Response;
-                if (response != null)
+                using (var response = (HttpWebResponse)e.Response)
                 {
-                    string httpError = new System.IO.StreamReader(response.GetResponseStream()).ReadToEnd();
-                    if (!String.IsNullOrEmpty(httpError))
+                    if (response != null)
                     {
-                        updateResponse uResp = m_jSeralizer.Deserialize<updateResponse>(httpError);
-                        if (enable_tracing)
+                        string httpError = new System.IO.StreamReader(response.GetResponseStream()).ReadToEnd();
+                        if (!String.IsNullOrEmpty(httpError))
                         {
-                            TraceMessage.Error("IUS Error : " + uResp.responseMessage);
+                            updateResponse uResp = m_jSeralizer.Deserialize<updateResponse>(httpError);
+                            if (enable_tracing)
+                            {
+                                TraceMessage.Error("IUS Error : " + uResp.responseMessage);
+                            }
+
+                            throw new IUSWrapperException(response.StatusCode, uResp.responseMessage);
                         }
 
-                        throw new IUSWrapperException(response.StatusCode, uResp.responseMessage);
-                    }
+                        if (enable_tracing)
+                        {
+                            TraceMessage.Error("IUS Error : " + response.StatusDescription);
+                        }
 
-                    if (enable_tracing)
-                    {
-                        TraceMessage.Error("IUS Error : " + response.StatusDescription);
+                        throw new IUSWrapperException(response.StatusCode, response.StatusDescription);
                     }
-
-                    throw new IUSWrapperException(response.StatusCode, response.StatusDescription);
                 }
             }
 
@@ -1032,7 +1066,7 @@ namespace IUSWrapper
                     TraceMessage.Info("IUS : Executing Create Grant ");
                 }
 
-                string httpResponse = IUSUtil.ExecuteWriteAPI(URL, "POST", data_to_post, m_oAuth2Headers);
+                string httpResponse = IUSUtil.ExecuteWriteAPI(URL, "POST", data_to_post, GetRequestHeaders(URL, "POST"));
 
                 newGrant = m_jSeralizer.Deserialize<Grant>(httpResponse);
 
@@ -1045,28 +1079,30 @@ namespace IUSWrapper
             catch (WebException e)
             {
                 e.ToString();
-                var response = (HttpWebResponse)e.Response;
-                if (response != null)
+                using (var response = (HttpWebResponse)e.Response)
                 {
-                    string httpError = new System.IO.StreamReader(response.GetResponseStream()).ReadToEnd();
-
-                    if (!String.IsNullOrEmpty(httpError))
+                    if (response != null)
                     {
-                        updateResponse uResp = m_jSeralizer.Deserialize<updateResponse>(httpError);
-                        if (enable_tracing)
+                        string httpError = new System.IO.StreamReader(response.GetResponseStream()).ReadToEnd();
+
+                        if (!String.IsNullOrEmpty(httpError))
                         {
-                            TraceMessage.Error("IUS Error : " + uResp.responseMessage);
+                            updateResponse uResp = m_jSeralizer.Deserialize<updateResponse>(httpError);
+                            if (enable_tracing)
+                            {
+                                TraceMessage.Error("IUS Error : " + uResp.responseMessage);
+                            }
+
+                            throw new IUSWrapperException(response.StatusCode, uResp.responseMessage);
                         }
 
-                        throw new IUSWrapperException(response.StatusCode, uResp.responseMessage);
-                    }
+                        if (enable_tracing)
+                        {
+                            TraceMessage.Error("IUS Error : " + response.StatusDescription);
+                        }
 
-                    if (enable_tracing)
-                    {
-                        TraceMessage.Error("IUS Error : " + response.StatusDescription);
+                        throw new IUSWrapperException(response.StatusCode, response.StatusDescription);
                     }
-
-                    throw new IUSWrapperException(response.StatusCode, response.StatusDescription);
                 }
             }
 
@@ -1100,7 +1136,7 @@ namespace IUSWrapper
                     TraceMessage.Info("IUS : Executing UpdateGrant");
                 }
 
-                string httpResponse = IUSUtil.ExecuteWriteAPI(URL, "PUT", data_to_post, m_oAuth2Headers);
+                string httpResponse = IUSUtil.ExecuteWriteAPI(URL, "PUT", data_to_post, GetRequestHeaders(URL, "PUT"));
 
                 // An empty body means success. Any content is treated as an error payload and
                 // raised with HttpStatusCode.Unused.
@@ -1127,27 +1163,29 @@ namespace IUSWrapper
             catch (WebException e)
             {
                 e.ToString();
-                var response = (HttpWebResponse)e.Response;
-                if (response != null)
+                using (var response = (HttpWebResponse)e.Response)
                 {
-                    string httpError = new System.IO.StreamReader(response.GetResponseStream()).ReadToEnd();
-                    if (!String.IsNullOrEmpty(httpError))
+                    if (response != null)
                     {
-                        updateResponse uResp = m_jSeralizer.Deserialize<updateResponse>(httpError);
-                        if (enable_tracing)
+                        string httpError = new System.IO.StreamReader(response.GetResponseStream()).ReadToEnd();
+                        if (!String.IsNullOrEmpty(httpError))
                         {
-                            TraceMessage.Error("IUS Error : " + uResp.responseMessage);
+                            updateResponse uResp = m_jSeralizer.Deserialize<updateResponse>(httpError);
+                            if (enable_tracing)
+                            {
+                                TraceMessage.Error("IUS Error : " + uResp.responseMessage);
+                            }
+
+                            throw new IUSWrapperException(response.StatusCode, uResp.responseMessage);
                         }
 
-                        throw new IUSWrapperException(response.StatusCode, uResp.responseMessage);
-                    }
+                        if (enable_tracing)
+                        {
+                            TraceMessage.Error("IUS Error : " + response.StatusDescription);
+                        }
 
-                    if (enable_tracing)
-                    {
-                        TraceMessage.Error("IUS Error : " + response.StatusDescription);
+                        throw new IUSWrapperException(response.StatusCode, response.StatusDescription);
                     }
-
-                    throw new IUSWrapperException(response.StatusCode, response.StatusDescription);
                 }
             }
 

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
 
@@ -121,6 +122,13 @@ namespace AccountService
         private object Dispatch(HttpListenerRequest request)
         {
             string authorization = request.Headers["Authorization"];
+            // A request signed with token credentials names its user by oauth_token; the signature
+            // is not checked.
+            Match oauthToken = Regex.Match(authorization ?? string.Empty, "^OAuth .*oauth_token=\"([^\"]*)\"");
+            if (oauthToken.Success)
+            {
+                authorization = "Bearer " + Uri.UnescapeDataString(oauthToken.Groups[1].Value);
+            }
             if (authorization == null || !m_users.ContainsKey(authorization))
             {
                 throw new ServiceError(HttpStatusCode.Unauthorized, "UNAUTHORIZED", "Missing or unknown credentials");

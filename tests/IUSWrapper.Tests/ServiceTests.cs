@@ -47,9 +47,12 @@ namespace IUSWrapper.Tests
         public void GetUserInfo()
         {
             User user = Unit("alice-token").GetUserInfo();
+            OAuthToken tokens = new OAuthToken { ConsumerKey = "key", ConsumerSecret = "secret", AccessToken = "bob-token", AccessSecret = "bob-secret" };
+            User signedUser = new IUSWrapperUnit(tokens, false).GetUserInfo();
 
             Assert.Equal("alice", user.username);
             Assert.Equal("alice@example.com", user.email.address);
+            Assert.Equal("bob", signedUser.username);
         }
 
         [Fact]
