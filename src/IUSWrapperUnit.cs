@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
 using System.Net;
+using System.Net.Sockets;
 using System.IO;
 using ManagedCommon.QBEnvironment;
 using ManagedCommon.Utils.Tracing;
@@ -218,14 +219,14 @@ namespace IUSWrapper
 
         /// <summary>
         /// Returns the last IPv4 address in the host's address list, or an empty string if the host
-        /// has none. The enum name "InterNetwork" is AddressFamily.InterNetwork.
+        /// has none.
         /// </summary>
         private static string GetLocalIPAddress()
         {
             string ipstr = string.Empty;
             foreach (var ip in Dns.GetHostEntry(Dns.GetHostName()).AddressList)
             {
-                if (ip.AddressFamily.ToString() == "InterNetwork")
+                if (ip.AddressFamily == AddressFamily.InterNetwork)
                 {
                     ipstr = ip.ToString();
                 }
