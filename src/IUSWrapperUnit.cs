@@ -161,7 +161,6 @@ namespace IUSWrapper
             // lose the stream.
             HttpWebResponse webResponse = webRequest.GetResponse() as HttpWebResponse;
             var sr = new System.IO.StreamReader(webResponse.GetResponseStream());
-            httpResponse = string.Empty;
             httpResponse = sr.ReadToEnd();
 
             if (webResponse != null)
@@ -439,7 +438,6 @@ namespace IUSWrapper
             }
             catch (WebException e)
             {
-                e.ToString();
                 // e.Response is null for transport failures, and then nothing is rethrown.
                 using (var response = (HttpWebResponse)e.Response)
                 {
@@ -522,7 +520,6 @@ namespace IUSWrapper
             }
             catch (WebException e)
             {
-                e.ToString();
                 using (var webresponse = (HttpWebResponse)e.Response)
                 {
                     if (webresponse != null)
@@ -689,7 +686,6 @@ namespace IUSWrapper
 
             catch (WebException e)
             {
-                e.ToString();
                 using (var response = (HttpWebResponse)e.Response)
                 {
                     if (response != null)
@@ -743,7 +739,6 @@ namespace IUSWrapper
 
             catch (WebException e)
             {
-                e.ToString();
                 using (var response = (HttpWebResponse)e.Response)
                 {
                     if (response != null)
@@ -793,7 +788,6 @@ namespace IUSWrapper
 
             catch (WebException e)
             {
-                e.ToString();
                 using (var response = (HttpWebResponse)e.Response)
                 {
                     if (response != null)
@@ -845,7 +839,6 @@ namespace IUSWrapper
 
             catch (WebException e)
             {
-                e.ToString();
                 using (var response = (HttpWebResponse)e.Response)
                 {
                     if (response != null)
@@ -901,7 +894,6 @@ namespace IUSWrapper
 
             catch (WebException e)
             {
-                e.ToString();
                 using (var response = (HttpWebResponse)e.Response)
                 {
                     if (response != null)
@@ -928,11 +920,6 @@ namespace IUSWrapper
                         throw new IUSWrapperException(response.StatusCode, response.StatusDescription);
                     }
                 }
-            }
-            catch (Exception e)
-            {
-                string err = e.Message;
-                throw;
             }
 
             if (enable_tracing)
@@ -1000,7 +987,6 @@ namespace IUSWrapper
 
             catch (WebException e)
             {
-                e.ToString();
                 using (var response = (HttpWebResponse)e.Response)
                 {
                     if (response != null)
@@ -1079,7 +1065,6 @@ namespace IUSWrapper
 
             catch (WebException e)
             {
-                e.ToString();
                 using (var response = (HttpWebResponse)e.Response)
                 {
                     if (response != null)
@@ -1163,7 +1148,6 @@ namespace IUSWrapper
 
             catch (WebException e)
             {
-                e.ToString();
                 using (var response = (HttpWebResponse)e.Response)
                 {
                     if (response != null)
